@@ -39,7 +39,7 @@ public sealed class JpegTranRunner
         arguments.AddRange(["-outfile", outputPath, sourcePath]);
 
         using var process = Process.Start(new ProcessStartInfo(_toolPath, arguments) { RedirectStandardError = true })!;
-        var error = process.StandardError.ReadToEndAsync(CancellationToken.None);
+        var error = process.StandardError.ReadToEndAsync();
         try
         {
             process.WaitForExitAsync(ct).GetAwaiter().GetResult();
