@@ -46,7 +46,8 @@ public static class JpegSegments
                 yield break;
             }
             var length = 2 + (data[position + 2] << 8 | data[position + 3]);
-            if (position + length > data.Length)
+            // The length field counts its own two bytes.
+            if (length < 4 || position + length > data.Length)
             {
                 throw new IOException("JPEG 파일의 구조가 손상되었습니다.");
             }
