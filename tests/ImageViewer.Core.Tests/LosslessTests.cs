@@ -19,7 +19,7 @@ public sealed class LosslessTests : IDisposable
         return path;
     }
 
-    /// <summary>An APP1 "Exif" segment whose only IFD entry is orientation 6.</summary>
+    /// <summary>IFD 항목이 방향 6 하나뿐인 APP1 "Exif" 구간.</summary>
     private static byte[] ExifOrientation6(bool littleEndian)
     {
         byte[] motorola = [0xFF, 0xE1, 0, 34, .. "Exif\0\0"u8, .. "MM\0*"u8, 0, 0, 0, 8, 0, 1, 0x01, 0x12, 0, 3, 0, 0, 0, 1, 0, 6, 0, 0, 0, 0, 0, 0];

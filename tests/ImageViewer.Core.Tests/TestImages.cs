@@ -7,8 +7,8 @@ namespace ImageViewer.Core.Tests;
 internal static class TestImages
 {
     /// <summary>
-    /// 128×<paramref name="height"/> gradients (red grows to the right) with a fixed grain that PNG filters can't squeeze
-    /// away. With <paramref name="alpha"/> the left half is fully transparent.
+    /// 128×<paramref name="height"/> 그러데이션(오른쪽으로 갈수록 빨강이 짙다)에 PNG 필터로도 줄지 않는 고정된 잡티를 얹는다.
+    /// <paramref name="alpha"/>면 왼쪽 절반은 완전히 투명하다.
     /// </summary>
     public static MagickImage Photo(uint height = 128, bool alpha = false)
     {
@@ -34,7 +34,7 @@ internal static class TestImages
         return new MagickImage(pixels, new PixelReadSettings(width, height, StorageType.Char, alpha ? PixelMapping.RGBA : PixelMapping.RGB));
     }
 
-    /// <summary>The jpegtran on PATH; a test that needs it fails when it is missing.</summary>
+    /// <summary>PATH의 jpegtran. 없으면 그것이 필요한 테스트는 실패한다.</summary>
     public static JpegTranRunner JpegTran()
         => new(Environment.GetEnvironmentVariable("PATH")!.Split(Path.PathSeparator).Select(d => Path.Combine(d, "jpegtran")).First(File.Exists));
 }

@@ -18,7 +18,7 @@ public sealed class UndoStoreTests : IDisposable
         return path;
     }
 
-    /// <summary>Moves files into a folder, or refuses them all when it has none.</summary>
+    /// <summary>파일을 폴더로 옮긴다. 폴더가 없으면 모두 거절한다.</summary>
     private sealed class FolderTrash(string? folder) : IFileTrash
     {
         public bool CanTrash(string path) => folder is not null;
