@@ -97,6 +97,7 @@ public sealed class UndoStore
         // 작업을 뒤에서부터 되짚는다. 같은 파일에 여러 번 적용된 작업에서 제대로 된 원본으로 돌아가는 길이다.
         var restored = 0;
         var problems = new List<UndoProblem>();
+        var failed = new List<UndoEntry>();
         foreach (var entry in Enumerable.Reverse(record.Entries))
         {
             try
@@ -109,19 +110,27 @@ public sealed class UndoStore
                 {
                     // A false result always comes with a problem text.
                     problems.Add(new UndoProblem(entry.OutputPath, problem!));
+                    failed.Add(entry);
                 }
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 problems.Add(new UndoProblem(entry.OutputPath, ex.Message));
+                failed.Add(entry);
             }
         }
 
         using (_lock.EnterScope()) {
+            // A Begin meanwhile made a new batch and already deleted this one's backups; it is not ours to touch.
+            if (_last is null || _last.CreatedUtc != record.CreatedUtc)
+            {
+                return new UndoResult(restored, problems);
+            }
             // 되돌리기에 실패한 항목만 남긴다 — 다시 시도할 수 있게 하기 위해서다. 원본 사본은 이때까지 지우지 않는다.
+            // Entries added meanwhile were not undone, so they stay too.
             var leftover = record.Entries.Where(e => e.BackupPath is not null
                 && File.Exists(e.BackupPath)
-                && !File.Exists(e.OriginalPath)).ToList();
+                && failed.Contains(e)).Concat(_last.Entries.Skip(record.Entries.Count)).ToList();
 
             if (leftover.Count == 0)
             {

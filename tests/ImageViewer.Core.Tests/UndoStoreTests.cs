@@ -26,6 +26,20 @@ public sealed class UndoStoreTests : IDisposable
         public void MoveToTrash(string path) => File.Move(path, Path.Combine(folder!, Path.GetFileName(path)));
     }
 
+    /// <summary>되돌리는 도중에 다른 스레드가 새 작업을 시작한 것처럼, 휴지통으로 보낼 때 새 작업을 시작한다.</summary>
+    private sealed class BeginningTrash(UndoStore store) : IFileTrash
+    {
+        public UndoBatch? Batch { get; private set; }
+
+        public bool CanTrash(string path) => true;
+
+        public void MoveToTrash(string path)
+        {
+            File.Delete(path);
+            Batch = store.Begin("새 작업");
+        }
+    }
+
     [Fact]
     public void RecordsOnlyLatestBatchAndReadsItBackLater()
     {
@@ -93,14 +107,39 @@ public sealed class UndoStoreTests : IDisposable
     {
         var store = new UndoStore(UndoFolder);
         var output = Write("d_compressed.png", "d");
-        store.Begin("작업").AddCreated(output);
+        var batch = store.Begin("작업");
+        batch.AddCreated(output);
+        var replaced = Write("g.png", "original g");
+        var backup = batch.Backup(replaced);
+        File.WriteAllText(replaced, "small g");
+        batch.AddReplaced(replaced, replaced, backup);
         File.WriteAllText(output, "changed by another program");
+        File.WriteAllText(replaced, "g changed by another program");
 
         var result = store.Undo(new FolderTrash(null));
 
         Assert.Equal(0, result.Restored);
-        Assert.Equal(new UndoProblem(output, "작업 뒤에 바뀐 파일이라 그대로 두었습니다."), Assert.Single(result.Problems));
+        Assert.Equal(new UndoProblem(output, "작업 뒤에 바뀐 파일이라 그대로 두었습니다."), result.Problems[1]);
         Assert.True(File.Exists(output));
+        // The replaced file's original stays kept for a retry.
+        Assert.Equal(replaced, Assert.Single(new UndoStore(UndoFolder).Last!.Entries).OutputPath);
+        Assert.Equal("original g", File.ReadAllText(backup));
+    }
+
+    [Fact]
+    public void BeginDuringUndoKeepsTheNewBatch()
+    {
+        var store = new UndoStore(UndoFolder);
+        store.Begin("작업").AddCreated(Write("h_compressed.png", "h"));
+        var trash = new BeginningTrash(store);
+
+        Assert.Equal(1, store.Undo(trash).Restored);
+        var original = Write("i.png", "original i");
+        var backup = trash.Batch!.Backup(original);
+        trash.Batch.AddReplaced(original, original, backup);
+
+        Assert.Equal("새 작업", new UndoStore(UndoFolder).Last!.Description);
+        Assert.True(File.Exists(backup));
     }
 
     [Fact]
