@@ -4,7 +4,7 @@ using ImageViewer.Core.Editing;
 using ImageViewer.Core.Editing.Lossless;
 
 // Plays the part of the viewer's batch runner: one target-size batch from the shell, and its undo.
-var undoFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ImageViewer", "undo");
+var undoFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "ImageViewer", "undo");
 var store = new UndoStore(undoFolder);
 
 if (args is ["undo"])
