@@ -112,8 +112,7 @@ public sealed class TargetSizeEdit : IImageEdit
     /// </summary>
     private EditOutcome? TryLosslessJpeg(string source, string output, long original, CancellationToken ct)
     {
-        var tran = _jpegTran;
-        if (tran is null || !tran.IsAvailable)
+        if (_jpegTran is null || !_jpegTran.IsAvailable)
         {
             return null;
         }
@@ -136,7 +135,7 @@ public sealed class TargetSizeEdit : IImageEdit
             }
         }
 
-        var result = tran.Transform(source, output, orientation, ct, true);
+        var result = _jpegTran.Transform(source, output, orientation, ct, true);
         if (result.Status != JpegTransformStatus.Ok)
         {
             return null;
