@@ -300,7 +300,7 @@ public sealed class TargetSizeEdit : IImageEdit
         // The cast to long happens before multiplying, so large dimensions cannot overflow. The &&
         // keeps TotalColors from running on images over the limit. Png8 is offered only when it
         // can hold every colour.
-        var formats = (long)image.Width * image.Height <= MaxPixelsForColorCount && image.TotalColors <= 256
+        var formats = (long)image.Width * image.Height <= MaxPixelsForColorCount && image.TotalColors <= MaxPaletteColors
             ? new[] { MagickFormat.Png8, MagickFormat.Png }
             : new[] { MagickFormat.Png };
 
