@@ -331,7 +331,7 @@ public sealed class TargetSizeEdit : IImageEdit
     {
         // A clone, so quantizing leaves the image intact for the next search step, the floor
         // encode and the JPG fallback.
-        using var reduced = (MagickImage)image.Clone();
+        using var reduced = image.Clone();
         reduced.Quantize(new QuantizeSettings { Colors = (uint)colors, DitherMethod = DitherMethod.FloydSteinberg });
         return EncodePng(reduced, MagickFormat.Png8, filter: 5);
     }
